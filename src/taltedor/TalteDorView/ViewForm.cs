@@ -935,7 +935,7 @@ namespace ZallaNia
 			Graphics g = pevent.Graphics;
 			Bitmap bmp = curBmp.Bmp;
 			g.CompositingMode = CompositingMode.SourceCopy;
-			g.InterpolationMode = options.ResizeQuority;
+			g.InterpolationMode = (InterpolationMode)options.ResizeQuority;
 			if (bmp == null)
 			{
 				g.Clear(Color.Black);

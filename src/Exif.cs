@@ -178,11 +178,11 @@ namespace ZallaNia
                         f = GetPropUnsignedRational(p);
                         list.Add("05解放F値", "F/" + f.ToString("#.#"));
                         break;
-                    case 0x9211:
-                        list.Add("2a焦点距離", GetPropUnsignedRational(p) + " m");
+                    case 0x920A:
+                        list.Add("2a焦点距離", GetPropUnsignedRational(p) + " mm");
                         break;
                     case 0x9206:
-                        list.Add("29被写体までの距離", GetPropUnsignedShort(p).ToString() + " m");
+                        list.Add("29被写体までの距離", GetPropUnsignedRational(p).ToString() + " m");
                         break;
                     case 0x9207:
                         switch (p.Value[0])

@@ -160,17 +160,17 @@ namespace PeldeNo
 		if(!System.IO.File.Exists(sSoundFile))
 		{
 			WinDir = System.Environment.GetEnvironmentVariable("WINDIR");
-			if(WinDir.Substring(WinDir.Length-1,1) != @"\")
+			if(WinDir.Substring(WinDir.Length-1,1) != Path.DirectorySeparatorChar.ToString())
 			{
-				WinDir += @"\";
+				WinDir += Path.DirectorySeparatorChar;
 			}
-			if(System.IO.File.Exists(WinDir + @"media\" + sSoundFile))
+			if(System.IO.File.Exists(WinDir + "media" + Path.DirectorySeparatorChar + sSoundFile))
 			{
-				sSoundFile = WinDir + @"media\" + sSoundFile;
+				sSoundFile = WinDir + "media" + Path.DirectorySeparatorChar + sSoundFile;
 			}
-			else if(System.IO.File.Exists(WinDir + @"media\" + sSoundFile + ".wav"))
+			else if(System.IO.File.Exists(WinDir + "media" + Path.DirectorySeparatorChar + sSoundFile + ".wav"))
 			{
-				sSoundFile = WinDir + @"media\" + sSoundFile + ".wav";
+				sSoundFile = WinDir + "media" + Path.DirectorySeparatorChar + sSoundFile + ".wav";
 			}
 		}
 

@@ -118,15 +118,15 @@ namespace ZallaNia
 			cursorRotateLeft = new Cursor(this.GetType(), "CursorRotateLeft.cur");
 			Cursor.Current = cursorRotateLeft;
 
+			// オプションの復帰
+			LoadOption();
+
 			// 画像パスの検査
 			if (Environment.GetCommandLineArgs().Length > 1)
 			{
 				string[] args = Environment.GetCommandLineArgs();
 				SetFileName(args[1]);
 			}
-
-			// オプションの復帰
-			LoadOption();
 
 			if (Environment.GetCommandLineArgs().Length == 1)
 			{
@@ -455,6 +455,7 @@ namespace ZallaNia
 			// 
 			this.menuItem7.Index = 0;
 			this.menuItem7.Text = "シャッフル(&S)";
+			this.menuItem7.Click += new System.EventHandler(this.menuShuffle_Click);
 			// 
 			// menuNext
 			// 
@@ -724,7 +725,7 @@ namespace ZallaNia
 			curBmp.FilePath = "-- デスクトップ --";
 			curBmp.Bmp = Taltedor.CreateDesktopBitmap();
 
-			files.Add("desktop");
+			files.Add(curBmp.FilePath);
 			AddCache(curBmp);
 
 			ConvertBmp();
@@ -1239,7 +1240,25 @@ namespace ZallaNia
 
 		protected void SetFileStream(MemoryStream s)
 		{
-			Bitmap bmp = new Bitmap(s);
+			// DIB の前に BITMAPFILEHEADER を付ける
+			byte[] dib = s.ToArray();
+			int headerSize = BitConverter.ToInt32(dib, 0);
+			int bitCount = BitConverter.ToInt16(dib, 14);
+			int colors = BitConverter.ToInt32(dib, 32);
+			if (colors == 0 && bitCount <= 8)
+			{
+				colors = 1 << bitCount;
+			}
+			int masks = (headerSize == 40 && BitConverter.ToInt32(dib, 16) == 3) ? 12 : 0; // BI_BITFIELDS
+			MemoryStream file = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(file);
+			w.Write(Encoding.ASCII.GetBytes("BM"));
+			w.Write(14 + dib.Length);
+			w.Write(0);
+			w.Write(14 + headerSize + masks + colors * 4);
+			w.Write(dib);
+			file.Position = 0;
+			Bitmap bmp = new Bitmap(file);
 			try
 			{
 				int dm = bmp.PropertyIdList.Length; // 例外で処理するので…保険
@@ -1517,6 +1536,22 @@ namespace ZallaNia
 			}
 		}
 
+		private void menuShuffle_Click(object sender, System.EventArgs e)
+		{
+			if (files.Count != 0)
+			{
+				Random rnd = new Random();
+				for (int i=files.Count-1; i>0; i--)
+				{
+					int j = rnd.Next(i + 1);
+					object tmp = files[i];
+					files[i] = files[j];
+					files[j] = tmp;
+				}
+				curIndex = 0;
+			}
+		}
+
 		private void menuInfo_Click(object sender, System.EventArgs e)
 		{
 			if (sender == menuInfoAuto)
@@ -1618,7 +1653,7 @@ namespace ZallaNia
 
 		protected string GetOptionPath()
 		{
-			string path = Path.GetDirectoryName(Application.ExecutablePath)+"\\";
+			string path = Path.GetDirectoryName(Application.ExecutablePath)+Path.DirectorySeparatorChar;
 			path = path + Path.GetFileNameWithoutExtension(Application.ExecutablePath) + ".ini";
 			return path;
 		}

@@ -299,6 +299,7 @@ namespace ZallaNia.Tests
 			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "exif.jpg"), path);
 			using (ViewForm form = Open(path))
 			{
+				Assert.Contains("02メーカー", Exif.MakeBmpInfoText(Shown(form).Bmp).Keys.Cast<string>());
 				Graphics g;
 				int h = form.ClientSize.Height;
 				Color plain = Paint(form, out g).GetPixel(8, h - 8);

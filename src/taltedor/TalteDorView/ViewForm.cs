@@ -576,14 +576,13 @@ namespace ZallaNia
 
 			try
 			{
-				FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-				bc.Bmp = new Bitmap(fs);
+				// libgdiplus はストリームから読んだ画像には Exif 情報を付けないので、パスで読む
+				bc.Bmp = new Bitmap(path);
 				try
 				{
 					int dm = bc.Bmp.PropertyIdList.Length; // 例外処理で使う(保険)
 				}
 				catch {}
-				fs.Close();
 				bc.Size = bc.Bmp.Size;
 			}
 			catch

@@ -243,6 +243,7 @@ namespace PeldeNo
             Stream resStream = webRes.GetResponseStream();
             System.IO.TextReader sr = new System.IO.StreamReader(resStream, Encoding.GetEncoding("x-euc-jp"));
             page = sr.ReadToEnd();
+            sr.Close();
         }
         catch (WebException e)
         {
@@ -250,6 +251,7 @@ namespace PeldeNo
             if (e.Response is System.Net.HttpWebResponse)
             {
                 webRes = (System.Net.HttpWebResponse)e.Response;
+                webRes.Close();
                 return webRes.StatusCode;
             }
             else

@@ -36,7 +36,7 @@ namespace ZallaNia.Tests
 			string agent = null;
 			Task.Run(() =>
 			{
-				for (int i = 0; i < 3; i++)
+				for (int i = 0; i < 4; i++)
 				{
 					HttpListenerContext c = listener.GetContext();
 					agent = c.Request.UserAgent;
@@ -52,6 +52,8 @@ namespace ZallaNia.Tests
 					{
 						c.Response.Headers["Last-Modified"] = "Sat, 01 Jun 2024 10:00:00 GMT";
 						byte[] body = Encoding.GetEncoding("euc-jp").GetBytes("日本語のページ");
+						c.Response.ProtocolVersion = HttpVersion.Version10; // 接続を使い回さない HTTP/1.0 のサーバーのように
+						c.Response.ContentLength64 = body.Length;
 						c.Response.OutputStream.Write(body, 0, body.Length);
 					}
 					c.Response.Close();
@@ -64,6 +66,7 @@ namespace ZallaNia.Tests
 			Assert.Equal("日本語のページ", page);
 			Assert.Equal("ZallaNiaTest", agent);
 			Assert.Equal(new DateTime(2024, 6, 1, 10, 0, 0, DateTimeKind.Utc), since.ToUniversalTime());
+			Assert.Equal(HttpStatusCode.OK, Taltedor.GetWebPage(url, ref page));
 			Assert.Equal(HttpStatusCode.NotModified, Taltedor.GetWebPage(url, ref page, "ZallaNiaTest", ref since));
 			Assert.Equal(HttpStatusCode.NotFound, Taltedor.GetWebPage(url + "missing", ref page));
 			Assert.Contains("404", page);

@@ -42,6 +42,18 @@ namespace ZallaNia.Tests
 		}
 
 		[Fact]
+		public void OpenFileFitsShownWindow()
+		{
+			using (ViewForm form = Open(Image(TempDir(), "a.png", 320, 200, Color.Red)))
+			{
+				form.Show();
+				Pump();
+				Assert.InRange(320 * Get<float>(form, "curZoom"), form.ClientSize.Width - 1, form.ClientSize.Width);
+				Assert.Contains("(320x200) " + (int)(Get<float>(form, "curZoom") * 100) + "%", form.Text);
+			}
+		}
+
+		[Fact]
 		public void OpenFolder()
 		{
 			string dir = TempDir();
@@ -229,18 +241,20 @@ namespace ZallaNia.Tests
 		[Fact]
 		public void Rotate()
 		{
-			using (ViewForm form = Open(Image(TempDir(), "a.png", 320, 200, Color.Red)))
+			using (ViewForm form = Open(Image(TempDir(), "a.jpg", 320, 200, Color.Red)))
 			{
+				Graphics g;
+				Paint(form, out g);
 				Key(form, Keys.OemCloseBrackets);
 				Bitmap bmp = Shown(form).Bmp;
 				Assert.Equal(new Size(200, 320), bmp.Size);
-				Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(100, 10).ToArgb());
+				Assert.True(bmp.GetPixel(100, 10).R > 200);
 				Assert.InRange(320 * Get<float>(form, "curZoom"), form.ClientSize.Height - 1, form.ClientSize.Height);
 
 				Get<MenuItem>(form, "menuRotateLeft").PerformClick();
 				Key(form, Keys.OemOpenBrackets);
 				Assert.Equal(-90, Shown(form).Rotated);
-				Assert.Equal(Color.Red.ToArgb(), Shown(form).Bmp.GetPixel(100, 310).ToArgb());
+				Assert.True(Shown(form).Bmp.GetPixel(100, 310).R > 200);
 			}
 		}
 
@@ -248,7 +262,7 @@ namespace ZallaNia.Tests
 		public void InitialDisplaySize()
 		{
 			string dir = TempDir();
-			string small = Image(dir, "small.png", 100, 50, Color.Red);
+			string small = Image(dir, "small.jpg", 100, 50, Color.Red);
 			string large = Image(dir, "large.png", 2000, 1000, Color.Red);
 			using (ViewForm form = Open(small))
 			{
@@ -264,6 +278,8 @@ namespace ZallaNia.Tests
 				Assert.True(zoom("menuSizeLargerFit", large) < 1.0f);
 				Assert.True(zoom("menuSizeRightFit", small) > 1.0f);
 				Assert.Equal(0, Shown(form).Rotated);
+				Graphics g;
+				Paint(form, out g);
 
 				form.ClientSize = new Size(300, 500);
 				zoom("menuSizeRightFit", small);

@@ -307,13 +307,13 @@ namespace ZallaNia
 			// menuRotateRight
 			// 
 			this.menuRotateRight.Index = 0;
-			this.menuRotateRight.Text = "右回転(&R)\t[";
+			this.menuRotateRight.Text = "右回転(&R)\t]";
 			this.menuRotateRight.Click += new System.EventHandler(this.menuRotate_Click);
 			// 
 			// menuRotateLeft
 			// 
 			this.menuRotateLeft.Index = 1;
-			this.menuRotateLeft.Text = "左回転(&L)\t]";
+			this.menuRotateLeft.Text = "左回転(&L)\t[";
 			this.menuRotateLeft.Click += new System.EventHandler(this.menuRotate_Click);
 			// 
 			// menuItem1
@@ -767,6 +767,10 @@ namespace ZallaNia
 						rotation = -90;
 					}
 					rotation = rotation-curBmp.Rotated;
+					// libgdiplus は一度描いた 24bpp の画像を回転すると落ちるので、複製を回転する
+					Bitmap old = curBmp.Bmp;
+					curBmp.Bmp = (Bitmap)old.Clone();
+					old.Dispose();
 					switch (rotation)
 					{
 						case -180:
@@ -1447,6 +1451,8 @@ namespace ZallaNia
 
 		private void ViewForm_Load(object sender, System.EventArgs e)
 		{
+			LayoutBmp();
+			UpdateTitle();
 			if (options.FullScreen)
 			{
 				// わざとやってる
@@ -1618,6 +1624,10 @@ namespace ZallaNia
 
 		private void menuRotate_Click(object sender, System.EventArgs e)
 		{
+			// libgdiplus は一度描いた 24bpp の画像を回転すると落ちるので、複製を回転する
+			Bitmap old = curBmp.Bmp;
+			curBmp.Bmp = (Bitmap)old.Clone();
+			old.Dispose();
 			if (sender == menuRotateRight)
 			{
 				curBmp.Bmp.RotateFlip(RotateFlipType.Rotate90FlipNone);

@@ -1452,7 +1452,6 @@ namespace ZallaNia
 		private void ViewForm_Load(object sender, System.EventArgs e)
 		{
 			LayoutBmp();
-			UpdateTitle();
 			if (options.FullScreen)
 			{
 				// わざとやってる

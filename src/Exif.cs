@@ -82,6 +82,10 @@ namespace ZallaNia
             {
                 if (0 == (nNum % n) && 0 == (nDen % n)) break;
             }
+            if (0 == nDen)  //■分母が0(不明)の場合
+            {
+                return System.String.Format("{0}/{1}", nNum, nDen);  //■分数表記のまま
+            }
             if (0 == n)  //■最大公約数がない場合
             {
                 return System.String.Format("{0}", nNum / nDen);  //■整数
@@ -243,6 +247,10 @@ namespace ZallaNia
                         list.Add("2c撮影モード", str);
                         break;
                     case 0xA002: //■サイズ横(キャッシュ)
+                        if (Array.IndexOf(bmp.PropertyIdList, 0xA003) == -1)
+                        {
+                            break;  //■サイズ縦がなければ下で画像のサイズを使う
+                        }
                         int x = GetPropUnsignedShort(p);
                         int y = GetPropUnsignedShort(bmp.GetPropertyItem(0xA003));
                         str = String.Format("{0} x {1} ({2:F2}M)", x, y, x * y / 1000000.0);

@@ -251,8 +251,9 @@ namespace PeldeNo
             if (e.Response is System.Net.HttpWebResponse)
             {
                 webRes = (System.Net.HttpWebResponse)e.Response;
+                HttpStatusCode status = webRes.StatusCode;
                 webRes.Close();
-                return webRes.StatusCode;
+                return status;
             }
             else
             {

@@ -38,6 +38,8 @@ namespace ZallaNia.Tests
 				Call(form, "SetFileName", bad);
 				Assert.Null(Shown(form).Bmp);
 				Assert.EndsWith("bad.jpg-- 表示できません --", form.Text);
+				Key(form, Keys.OemCloseBrackets);
+				Key(form, Keys.D1 | Keys.Alt);
 			}
 		}
 
@@ -69,6 +71,12 @@ namespace ZallaNia.Tests
 				Assert.Equal(0, Get<int>(form, "curIndex"));
 				Assert.Equal(files[0], Shown(form).FilePath);
 				Assert.NotNull(Shown(form).Bmp);
+			}
+			using (ViewForm form = Open(TempDir()))
+			{
+				Assert.Empty(Get<ArrayList>(form, "files"));
+				Call(form, "SetFileName", Path.Combine(dir, "missing"));
+				Assert.Equal("ZallaNia - ", form.Text);
 			}
 		}
 
@@ -380,16 +388,21 @@ namespace ZallaNia.Tests
 				listener.Stop();
 				Assert.Equal(new Size(30, 20), Shown(form).Bmp.Size);
 				Assert.StartsWith("ZallaNia - [1/1] a.png (30x20)", form.Text);
+				drop(new DataObject("not an address"));
+				Assert.StartsWith("ZallaNia - [1/1] a.png (30x20)", form.Text);
 
-				MemoryStream bmp = new MemoryStream();
-				using (Bitmap b = new Bitmap(7, 5))
+				foreach (int w in new[] { 7, 9 })
 				{
-					b.SetPixel(0, 0, Color.Red);
-					b.Save(bmp, System.Drawing.Imaging.ImageFormat.Bmp);
+					MemoryStream bmp = new MemoryStream();
+					using (Bitmap b = new Bitmap(w, 5))
+					{
+						b.SetPixel(0, 0, Color.Red);
+						b.Save(bmp, System.Drawing.Imaging.ImageFormat.Bmp);
+					}
+					drop(new DataObject("DeviceIndependentBitmap", new MemoryStream(bmp.ToArray(), 14, (int)bmp.Length - 14)));
+					Assert.Equal(new Size(w, 5), Shown(form).Bmp.Size);
+					Assert.Equal(Color.Red.ToArgb(), Shown(form).Bmp.GetPixel(0, 0).ToArgb());
 				}
-				drop(new DataObject("DeviceIndependentBitmap", new MemoryStream(bmp.ToArray(), 14, (int)bmp.Length - 14)));
-				Assert.Equal(new Size(7, 5), Shown(form).Bmp.Size);
-				Assert.Equal(Color.Red.ToArgb(), Shown(form).Bmp.GetPixel(0, 0).ToArgb());
 			}
 		}
 

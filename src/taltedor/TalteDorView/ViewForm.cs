@@ -636,7 +636,9 @@ namespace ZallaNia
 			int i = FindCache(bc.FilePath);
 			if (i != -1)
 			{
-				return;
+				// 同じ名前で新しく読んだ画像(ドロップしたメモリ上のデータなど)と置き換える
+				((BitmapCache)bmpCache[i]).Bmp.Dispose();
+				bmpCache.RemoveAt(i);
 			}
 			bmpCache.Insert(0, bc);
 			if (bmpCache.Count > cacheMax)
@@ -661,6 +663,10 @@ namespace ZallaNia
 		protected void LayoutCenter()
 		{
 			Bitmap bmp = curBmp.Bmp;
+			if (bmp == null)
+			{
+				return;
+			}
 			int w = (int)(bmp.Width * curZoom);
 			int h = (int)(bmp.Height * curZoom);
 
@@ -1025,7 +1031,11 @@ namespace ZallaNia
 			string data = e.Data.GetData("System.String", true) as string;
 			if (data != null)
 			{
-				SetFileUrl(data);
+				try
+				{
+					SetFileUrl(data);
+				}
+				catch {} // アドレスでない文字列や取得できないアドレスは無視
 				return;
 			}
 			System.Array list = e.Data.GetData("FileDrop") as System.Array;
@@ -1194,7 +1204,7 @@ namespace ZallaNia
 				}
 				curIndex = index;
 			}
-			else
+			else if (Directory.Exists(path))
 			{
 				ArrayList stack = new ArrayList();
 				stack.Add(path);
@@ -1216,7 +1226,10 @@ namespace ZallaNia
 					}
 				}
 				stack.Clear();
-				curIndex = 0;
+				if (files.Count > 0)
+				{
+					curIndex = 0;
+				}
 			}
 			UpdateTitle();
 		}
@@ -1623,6 +1636,10 @@ namespace ZallaNia
 
 		private void menuRotate_Click(object sender, System.EventArgs e)
 		{
+			if (curBmp.Bmp == null)
+			{
+				return;
+			}
 			// libgdiplus は一度描いた 24bpp の画像を回転すると落ちるので、複製を回転する
 			Bitmap old = curBmp.Bmp;
 			curBmp.Bmp = (Bitmap)old.Clone();

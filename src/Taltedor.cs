@@ -64,7 +64,7 @@ namespace PeldeNo
 				i = -1;
 				break;
 			case MessageBeepType.IconAsterisk:
-				i = FOF_ALLOWUNDO;
+				i = 64;
 				break;
 			case MessageBeepType.IconExclamation:
 				i = 48;

@@ -96,18 +96,18 @@ namespace PeldeNo
     /// <returns>成功したら true。失敗したら false</returns>
 	public static bool DeleteFile( String filename ) // ファイル削除
 	{
-		SHFILEOPSTRUCT foods = new SHFILEOPSTRUCT();
+		SHFILEOPSTRUCT fileOp = new SHFILEOPSTRUCT();
 		Encoding.ASCII.GetBytes(filename);
-		foods.wFunc  = FO_DELETE; // 操作方法に FO_DELETE を指定
-		foods.pFrom  = Marshal.StringToCoTaskMemAnsi(filename + "\0"); // ファイル名を指定(二重NUL終端)
-		foods.fFlags = FOF_ALLOWUNDO;
+		fileOp.wFunc  = FO_DELETE; // 操作方法に FO_DELETE を指定
+		fileOp.pFrom  = Marshal.StringToCoTaskMemAnsi(filename + "\0"); // ファイル名を指定(二重NUL終端)
+		fileOp.fFlags = FOF_ALLOWUNDO;
 		try
 		{
-			return (SHFileOperationA(ref foods) == 0);
+			return (SHFileOperationA(ref fileOp) == 0);
 		}
 		finally
 		{
-			Marshal.FreeCoTaskMem(foods.pFrom);
+			Marshal.FreeCoTaskMem(fileOp.pFrom);
 		}
 	}
 

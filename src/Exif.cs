@@ -25,8 +25,7 @@ namespace ZallaNia
         {
             try
             {
-                string[] Work = { "日", "月", "火", "水", "木", "金", "土" };
-                string[] arrWk = Work;
+                string[] arrWk = { "日", "月", "火", "水", "木", "金", "土" };
                 string str = GetPropAnsi(p);
                 int nYear = Convert.ToInt16(str.Substring(0, 4));
                 int nMon = Convert.ToInt16(str.Substring(5, 2));

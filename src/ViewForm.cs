@@ -1236,8 +1236,7 @@ namespace ZallaNia
 		protected void SetFileUrl(string url)
 		{
 			WebRequest req = WebRequest.Create(url);
-			WebResponse res = null;
-			res = req.GetResponse();
+			WebResponse res = req.GetResponse();
 			Stream st = res.GetResponseStream();
 			Bitmap bmp = new Bitmap(st);
 			try

@@ -42,11 +42,11 @@ namespace ZallaNia
 		protected float dragPrevZoom;
 
 		private System.Windows.Forms.ContextMenu contextMenu;
-		private System.Windows.Forms.MenuItem menuItem1;
-		private System.Windows.Forms.MenuItem menuItem9;
-		private System.Windows.Forms.MenuItem menuItem13;
-		private System.Windows.Forms.MenuItem menuItem15;
-		private System.Windows.Forms.MenuItem menuItem16;
+		private System.Windows.Forms.MenuItem menuSize;
+		private System.Windows.Forms.MenuItem menuQuority;
+		private System.Windows.Forms.MenuItem menuFullScreenSeparator;
+		private System.Windows.Forms.MenuItem menuSSOption;
+		private System.Windows.Forms.MenuItem menuBrowseSeparator;
 		private System.Windows.Forms.MenuItem menuSizeNormal;
 		private System.Windows.Forms.MenuItem menuSizeFit;
 		private System.Windows.Forms.MenuItem menuSizeLargerFit;
@@ -60,29 +60,29 @@ namespace ZallaNia
 		private System.Windows.Forms.MenuItem menuExit;
 		private System.Windows.Forms.MenuItem menuQuorityHigh;
 		private System.Windows.Forms.MenuItem menuFullScreen;
-		private System.Windows.Forms.MenuItem menuItem3;
+		private System.Windows.Forms.MenuItem menuZoomSeparator;
 		private System.Windows.Forms.MenuItem menuNext;
-		private System.Windows.Forms.MenuItem menuItem5;
+		private System.Windows.Forms.MenuItem menuBrowse;
 		private System.Windows.Forms.MenuItem menuBack;
 		protected Options options;
 		protected System.Threading.Thread workThread;
 		protected System.Threading.ManualResetEvent workComplete;
 		private System.Windows.Forms.MenuItem menuQuorityLow;
 		private System.Windows.Forms.MenuItem menuQuorityMiddle;
-		private System.Windows.Forms.MenuItem menuItem2;
-		private System.Windows.Forms.MenuItem menuItem10;
+		private System.Windows.Forms.MenuItem menuInfo;
+		private System.Windows.Forms.MenuItem menuInfoFontSeparator;
 		private System.Windows.Forms.MenuItem menuInfoOn;
 		private System.Windows.Forms.MenuItem menuInfoAuto;
 		private System.Windows.Forms.MenuItem menuInfoFont;
 		private System.Windows.Forms.MenuItem menuInfoShadowColor;
-		private System.Windows.Forms.MenuItem menuItem4;
+		private System.Windows.Forms.MenuItem menuDeleteSeparator;
 		private System.Windows.Forms.MenuItem menuDelete;
-		private System.Windows.Forms.MenuItem menuItem7;
-		private System.Windows.Forms.MenuItem menuItem6;
+		private System.Windows.Forms.MenuItem menuShuffle;
+		private System.Windows.Forms.MenuItem menuZoom;
 		private System.Windows.Forms.MenuItem menuZoom100;
 		private System.Windows.Forms.MenuItem menuZoom50;
 		private System.Windows.Forms.MenuItem menuZoom200;
-		private System.Windows.Forms.MenuItem menuItem8;
+		private System.Windows.Forms.MenuItem menuRotate;
 		private System.Windows.Forms.MenuItem menuRotateRight;
 		private System.Windows.Forms.MenuItem menuRotateLeft;
 		protected System.Threading.ManualResetEvent workReadComplete;
@@ -156,59 +156,59 @@ namespace ZallaNia
 			this.contextMenu = new System.Windows.Forms.ContextMenu();
 			this.menuSSStart = new System.Windows.Forms.MenuItem();
 			this.menuSSPause = new System.Windows.Forms.MenuItem();
-			this.menuItem15 = new System.Windows.Forms.MenuItem();
+			this.menuSSOption = new System.Windows.Forms.MenuItem();
 			this.menuSSShuffle = new System.Windows.Forms.MenuItem();
 			this.menuSSRepeat = new System.Windows.Forms.MenuItem();
 			this.menuSSTime = new System.Windows.Forms.MenuItem();
-			this.menuItem13 = new System.Windows.Forms.MenuItem();
+			this.menuFullScreenSeparator = new System.Windows.Forms.MenuItem();
 			this.menuFullScreen = new System.Windows.Forms.MenuItem();
-			this.menuItem3 = new System.Windows.Forms.MenuItem();
-			this.menuItem6 = new System.Windows.Forms.MenuItem();
+			this.menuZoomSeparator = new System.Windows.Forms.MenuItem();
+			this.menuZoom = new System.Windows.Forms.MenuItem();
 			this.menuZoom50 = new System.Windows.Forms.MenuItem();
 			this.menuZoom100 = new System.Windows.Forms.MenuItem();
 			this.menuZoom200 = new System.Windows.Forms.MenuItem();
-			this.menuItem8 = new System.Windows.Forms.MenuItem();
+			this.menuRotate = new System.Windows.Forms.MenuItem();
 			this.menuRotateRight = new System.Windows.Forms.MenuItem();
 			this.menuRotateLeft = new System.Windows.Forms.MenuItem();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
+			this.menuSize = new System.Windows.Forms.MenuItem();
 			this.menuSizeNormal = new System.Windows.Forms.MenuItem();
 			this.menuSizeFit = new System.Windows.Forms.MenuItem();
 			this.menuSizeLargerFit = new System.Windows.Forms.MenuItem();
 			this.menuSizeRightFit = new System.Windows.Forms.MenuItem();
 			this.menuSizeLeftFit = new System.Windows.Forms.MenuItem();
-			this.menuItem9 = new System.Windows.Forms.MenuItem();
+			this.menuQuority = new System.Windows.Forms.MenuItem();
 			this.menuQuorityLow = new System.Windows.Forms.MenuItem();
 			this.menuQuorityMiddle = new System.Windows.Forms.MenuItem();
 			this.menuQuorityHigh = new System.Windows.Forms.MenuItem();
-			this.menuItem2 = new System.Windows.Forms.MenuItem();
+			this.menuInfo = new System.Windows.Forms.MenuItem();
 			this.menuInfoOn = new System.Windows.Forms.MenuItem();
 			this.menuInfoAuto = new System.Windows.Forms.MenuItem();
-			this.menuItem10 = new System.Windows.Forms.MenuItem();
+			this.menuInfoFontSeparator = new System.Windows.Forms.MenuItem();
 			this.menuInfoFont = new System.Windows.Forms.MenuItem();
 			this.menuInfoShadowColor = new System.Windows.Forms.MenuItem();
-			this.menuItem16 = new System.Windows.Forms.MenuItem();
-			this.menuItem5 = new System.Windows.Forms.MenuItem();
-			this.menuItem7 = new System.Windows.Forms.MenuItem();
+			this.menuBrowseSeparator = new System.Windows.Forms.MenuItem();
+			this.menuBrowse = new System.Windows.Forms.MenuItem();
+			this.menuShuffle = new System.Windows.Forms.MenuItem();
 			this.menuNext = new System.Windows.Forms.MenuItem();
 			this.menuBack = new System.Windows.Forms.MenuItem();
-			this.menuItem4 = new System.Windows.Forms.MenuItem();
+			this.menuDeleteSeparator = new System.Windows.Forms.MenuItem();
 			this.menuDelete = new System.Windows.Forms.MenuItem();
 			this.menuExit = new System.Windows.Forms.MenuItem();
 
 			this.contextMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																						 this.menuSSStart,
 																						 this.menuSSPause,
-																						 this.menuItem15,
-																						 this.menuItem13,
+																						 this.menuSSOption,
+																						 this.menuFullScreenSeparator,
 																						 this.menuFullScreen,
-																						 this.menuItem3,
-																						 this.menuItem6,
-																						 this.menuItem8,
-																						 this.menuItem1,
-																						 this.menuItem9,
-																						 this.menuItem2,
-																						 this.menuItem16,
-																						 this.menuItem5,
+																						 this.menuZoomSeparator,
+																						 this.menuZoom,
+																						 this.menuRotate,
+																						 this.menuSize,
+																						 this.menuQuority,
+																						 this.menuInfo,
+																						 this.menuBrowseSeparator,
+																						 this.menuBrowse,
 																						 this.menuExit});
 			this.contextMenu.Popup += new System.EventHandler(this.contextMenu_Popup);
 			// 
@@ -226,15 +226,15 @@ namespace ZallaNia
 			this.menuSSPause.Visible = false;
 
 			// 
-			// menuItem15
+			// menuSSOption
 			// 
-			this.menuItem15.Index = 2;
-			this.menuItem15.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.menuSSOption.Index = 2;
+			this.menuSSOption.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					   this.menuSSShuffle,
 																					   this.menuSSRepeat,
 																					   this.menuSSTime});
-			this.menuItem15.Text = "スライドショーオプション(&O)";
-			this.menuItem15.Visible = false;
+			this.menuSSOption.Text = "スライドショーオプション(&O)";
+			this.menuSSOption.Visible = false;
 
 			// 
 			// menuSSShuffle
@@ -252,11 +252,11 @@ namespace ZallaNia
 			this.menuSSTime.Index = 2;
 			this.menuSSTime.Text = "表示時間設定(&T)...";
 			// 
-			// menuItem13
+			// menuFullScreenSeparator
 			// 
-			this.menuItem13.Index = 3;
-			this.menuItem13.Text = "-";
-			this.menuItem13.Visible = false;
+			this.menuFullScreenSeparator.Index = 3;
+			this.menuFullScreenSeparator.Text = "-";
+			this.menuFullScreenSeparator.Visible = false;
 			// 
 			// menuFullScreen
 			// 
@@ -264,19 +264,19 @@ namespace ZallaNia
 			this.menuFullScreen.Text = "フルスクリーン(&F)\tEnter";
 			this.menuFullScreen.Click += new System.EventHandler(this.menuFullScreen_Click);
 			// 
-			// menuItem3
+			// menuZoomSeparator
 			// 
-			this.menuItem3.Index = 5;
-			this.menuItem3.Text = "-";
+			this.menuZoomSeparator.Index = 5;
+			this.menuZoomSeparator.Text = "-";
 			// 
-			// menuItem6
+			// menuZoom
 			// 
-			this.menuItem6.Index = 6;
-			this.menuItem6.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.menuZoom.Index = 6;
+			this.menuZoom.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					   this.menuZoom50,
 																					   this.menuZoom100,
 																					   this.menuZoom200});
-			this.menuItem6.Text = "ズーム(&Z)";
+			this.menuZoom.Text = "ズーム(&Z)";
 			// 
 			// menuZoom50
 			// 
@@ -296,13 +296,13 @@ namespace ZallaNia
 			this.menuZoom200.Text = "200%\tAlt+3";
 			this.menuZoom200.Click += new System.EventHandler(this.menuZoom_Click);
 			// 
-			// menuItem8
+			// menuRotate
 			// 
-			this.menuItem8.Index = 7;
-			this.menuItem8.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.menuRotate.Index = 7;
+			this.menuRotate.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					   this.menuRotateRight,
 																					   this.menuRotateLeft});
-			this.menuItem8.Text = "回転(&R)";
+			this.menuRotate.Text = "回転(&R)";
 			// 
 			// menuRotateRight
 			// 
@@ -316,16 +316,16 @@ namespace ZallaNia
 			this.menuRotateLeft.Text = "左回転(&L)\t[";
 			this.menuRotateLeft.Click += new System.EventHandler(this.menuRotate_Click);
 			// 
-			// menuItem1
+			// menuSize
 			// 
-			this.menuItem1.Index = 8;
-			this.menuItem1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.menuSize.Index = 8;
+			this.menuSize.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					   this.menuSizeNormal,
 																					   this.menuSizeFit,
 																					   this.menuSizeLargerFit,
 																					   this.menuSizeRightFit,
 																					   this.menuSizeLeftFit});
-			this.menuItem1.Text = "初期表示サイズ(&I)";
+			this.menuSize.Text = "初期表示サイズ(&I)";
 			// 
 			// menuSizeNormal
 			// 
@@ -362,14 +362,14 @@ namespace ZallaNia
 			this.menuSizeLeftFit.Text = "ウィンドウに合わせて左回転もする(&L)";
 			this.menuSizeLeftFit.Click += new System.EventHandler(this.menuSize_Click);
 			// 
-			// menuItem9
+			// menuQuority
 			// 
-			this.menuItem9.Index = 9;
-			this.menuItem9.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.menuQuority.Index = 9;
+			this.menuQuority.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					   this.menuQuorityLow,
 																					   this.menuQuorityMiddle,
 																					   this.menuQuorityHigh});
-			this.menuItem9.Text = "リサイズ品質(&Q)";
+			this.menuQuority.Text = "リサイズ品質(&Q)";
 			// 
 			// menuQuorityLow
 			// 
@@ -392,16 +392,16 @@ namespace ZallaNia
 			this.menuQuorityHigh.Text = "高品質(&H)";
 			this.menuQuorityHigh.Click += new System.EventHandler(this.menuQuority_Click);
 			// 
-			// menuItem2
+			// menuInfo
 			// 
-			this.menuItem2.Index = 10;
-			this.menuItem2.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+			this.menuInfo.Index = 10;
+			this.menuInfo.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
 																					   this.menuInfoOn,
 																					   this.menuInfoAuto,
-																					   this.menuItem10,
+																					   this.menuInfoFontSeparator,
 																					   this.menuInfoFont,
 																					   this.menuInfoShadowColor});
-			this.menuItem2.Text = "画像情報表示(&N)";
+			this.menuInfo.Text = "画像情報表示(&N)";
 			// 
 			// menuInfoOn
 			// 
@@ -417,10 +417,10 @@ namespace ZallaNia
 			this.menuInfoAuto.Text = "画面左下をポイントしたとき自動的に表示(&U)";
 			this.menuInfoAuto.Click += new System.EventHandler(this.menuInfo_Click);
 			// 
-			// menuItem10
+			// menuInfoFontSeparator
 			// 
-			this.menuItem10.Index = 2;
-			this.menuItem10.Text = "-";
+			this.menuInfoFontSeparator.Index = 2;
+			this.menuInfoFontSeparator.Text = "-";
 			// 
 			// menuInfoFont
 			// 
@@ -434,28 +434,28 @@ namespace ZallaNia
 			this.menuInfoShadowColor.Text = "影の色(&B)...";
 			this.menuInfoShadowColor.Click += new System.EventHandler(this.menuInfo_Click);
 			// 
-			// menuItem16
+			// menuBrowseSeparator
 			// 
-			this.menuItem16.Index = 11;
-			this.menuItem16.Text = "-";
+			this.menuBrowseSeparator.Index = 11;
+			this.menuBrowseSeparator.Text = "-";
 			// 
-			// menuItem5
+			// menuBrowse
 			// 
-			this.menuItem5.Index = 12;
-			this.menuItem5.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					   this.menuItem7,
+			this.menuBrowse.Index = 12;
+			this.menuBrowse.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					   this.menuShuffle,
 																					   this.menuNext,
 																					   this.menuBack,
-																					   this.menuItem4,
+																					   this.menuDeleteSeparator,
 																					   this.menuDelete});
-			this.menuItem5.Text = "ブラウズ(&B)";
+			this.menuBrowse.Text = "ブラウズ(&B)";
 			
 			// 
-			// menuItem7
+			// menuShuffle
 			// 
-			this.menuItem7.Index = 0;
-			this.menuItem7.Text = "シャッフル(&S)";
-			this.menuItem7.Click += new System.EventHandler(this.menuShuffle_Click);
+			this.menuShuffle.Index = 0;
+			this.menuShuffle.Text = "シャッフル(&S)";
+			this.menuShuffle.Click += new System.EventHandler(this.menuShuffle_Click);
 			// 
 			// menuNext
 			// 
@@ -469,10 +469,10 @@ namespace ZallaNia
 			this.menuBack.Text = "前の画像へ(&B)\t<- / Shift+Space";
 			this.menuBack.Click += new System.EventHandler(this.menuNavi_Click);
 			// 
-			// menuItem4
+			// menuDeleteSeparator
 			// 
-			this.menuItem4.Index = 3;
-			this.menuItem4.Text = "-";
+			this.menuDeleteSeparator.Index = 3;
+			this.menuDeleteSeparator.Text = "-";
 			// 
 			// menuDelete
 			// 

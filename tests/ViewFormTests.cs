@@ -181,7 +181,7 @@ namespace ZallaNia.Tests
 				ArrayList files = Get<ArrayList>(form, "files");
 				string[] before = files.Cast<string>().ToArray();
 				Key(form, Keys.Right);
-				Get<MenuItem>(form, "menuItem7").PerformClick();
+				Get<MenuItem>(form, "menuShuffle").PerformClick();
 				Assert.NotEqual(before, files.Cast<string>());
 				Assert.Equal(before.OrderBy(f => f), files.Cast<string>().OrderBy(f => f));
 				Assert.Equal(0, Get<int>(form, "curIndex"));
